@@ -62,8 +62,15 @@ namespace GEN_RS232_Console
                 {
                     Console.Write("      **** Extra Chars: \"");
                     // If the leftover text has no carriage return, this read waits for the 2000 ms
-                    // timeout. No catch covers this read, so a timeout here ends the program.
-                    inputString = Com_Port.ReadLine();
+                    // timeout, and then the text is taken as it stands.
+                    try
+                    {
+                        inputString = Com_Port.ReadLine();
+                    }
+                    catch (System.TimeoutException)
+                    {
+                        inputString = Com_Port.ReadExisting();
+                    }
                     Console.WriteLine(inputString);
                     Console.WriteLine("\"");
 

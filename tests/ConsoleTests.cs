@@ -79,6 +79,15 @@ namespace GEN_RS232_Console.Tests
         }
 
         [Fact]
+        public void ExtraCharsAreShownAndLoggedWithOrWithoutCarriageReturn()
+        {
+            var Result = Run("PV?\nADR 6\nx\n", Unasked: "one\ntwo\nnoise");
+            Assert.Contains("    \\ one\n      **** Extra Chars: \"two\n\"\n      **** Extra Chars: \"noise\n", Result.Shown);
+            Assert.Contains("Send: PV?\n    \\ one\n      **** Extra Chars: \"\ntwo\n\"\n      **** Extra Chars: \"\nnoise\n\"\nSend: ADR 6\n    \\ OK\n", Result.Log);
+            Assert.EndsWith("\nClosing\n", Result.Log);
+        }
+
+        [Fact]
         public void CommentIsNeitherSentNorLogged()
         {
             string Log = Run("ADR 6\nPV 5\n// PV 9\nPV?\nx\n").Log;
