@@ -43,6 +43,7 @@ namespace GEN_RS232_Console
 
             FileStream PlotFile = new FileStream("temp232.txt", FileMode.Create, FileAccess.Write);
             StreamWriter Rs_232_Stream = new StreamWriter(PlotFile);
+            Rs_232_Stream.AutoFlush = true;
 
             // The file was just created empty, so seeking to the end starts writing at offset 0.
             Rs_232_Stream.BaseStream.Seek(0, SeekOrigin.End);
@@ -87,7 +88,7 @@ namespace GEN_RS232_Console
 
 
                 // The command is upper-cased before the check, so "x" also exits.
-                if (string.Equals(inputString.ToUpper(),exitString))
+                if (inputString == null || string.Equals(inputString.ToUpper(),exitString))
                     break;
 
                 else if (inputString.IndexOf("//") >= 0)
