@@ -78,7 +78,7 @@ namespace GEN_RS232_Console
                     Rs_232_Stream.WriteLine("      **** Extra Chars: \"");
                     Rs_232_Stream.WriteLine("{0}", inputString);
                     Rs_232_Stream.WriteLine("\"");
-                    System.Threading.Thread.Sleep(0100);
+                    System.Threading.Thread.Sleep(100);
                 }
                 Console.Write("Send: ");
 
